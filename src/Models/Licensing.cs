@@ -2,20 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace ObmeLor.Models;
 
-public enum LicenseState
-{
-    Active,
-    NotActivated,
-    Revoked,
-    Expired,
-    DeviceMismatch,
-    NetworkRequired,
-    ApiUnavailable,
-    VersionBlocked,
-    ReleaseBlocked,
-    ValidationError
-}
-
 /// <param name="IsOfflineGracePeriod">True cuando el arranque se concedió mientras la API
 /// no estaba disponible y aplica el periodo máximo sin validación remota.</param>
 public sealed record LicenseStatus(

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ObmeLor.Models;
@@ -148,7 +149,7 @@ public sealed class LicenseService : IDisposable
         return lease.ExpiresAtUtc > DateTimeOffset.UtcNow &&
                DateTimeOffset.UtcNow - lease.LastValidatedAtUtc <= OfflineGracePeriod
             ? new LicenseStatus(LicenseState.Active,
-                "Licencia activa; se verificará de nuevo cuando haya conexión.", lease.Plan, lease.ExpiresAtUtc, OfflineGrace: true)
+                "Licencia activa; se verificará de nuevo cuando haya conexión.", lease.Plan, lease.ExpiresAtUtc, IsOfflineGracePeriod: true)
             : new LicenseStatus(LicenseState.ServerUnavailable,
                 "ObmeLor debe verificar la licencia. Conéctate a Internet e inténtalo de nuevo.", lease.Plan, lease.ExpiresAtUtc);
     }

@@ -46,17 +46,19 @@ public sealed class LocationPolicyProbe : IPreflightProbe
             new PreflightCheckResult(
                 "location.service",
                 "Location Services",
-                service == ServiceState.Running ? PreflightStatus.Available : PreflightStatus.Warning,
+                service == ServiceState.Running ? PreflightStatus.Pass : PreflightStatus.Warning,
                 service.ToString(),
                 service == ServiceState.Running
                     ? "El servicio de ubicación está en ejecución."
                     : "No se puede confirmar Location Services activo. WDP no se modifica ni se verifica con este check.",
-                service == ServiceState.Running ? "No se requiere acción." : "Revisa Location Services desde Configuración; ObmeLor no lo activa automáticamente."),
+                service == ServiceState.Running ? "No se requiere acción." : "Revisa Location Services desde Configuración; ObmeLor no lo activa automáticamente.",
+                false,
+                false),
             EvaluatePolicy(disabledByPolicy),
             new PreflightCheckResult(
                 "location.desktop-apps",
                 "Permisos de ubicación para apps",
-                forceDenied || consentDenied ? PreflightStatus.ActionRequired : PreflightStatus.Warning,
+                forceDenied || consentDenied ? PreflightStatus.Blocked : PreflightStatus.Warning,
                 forceDenied ? "LetAppsAccessLocation=2" : consentDenied ? "Permiso del usuario: Deny" : "No hay denegación observable",
                 forceDenied || consentDenied
                     ? "Las apps no pueden usar la ubicación con la configuración observada."
@@ -65,7 +67,9 @@ public sealed class LocationPolicyProbe : IPreflightProbe
                     ? "Contacta al administrador para revisar la política."
                     : consentDenied
                         ? "Revisa los permisos de ubicación en Configuración."
-                        : "Ejecuta la prueba de consumidor independiente cuando esté disponible.")
+                        : "Ejecuta la prueba de consumidor independiente cuando esté disponible.",
+                false,
+                false)
         ];
     }
 
@@ -78,14 +82,16 @@ public sealed class LocationPolicyProbe : IPreflightProbe
         return new PreflightCheckResult(
             "location.policy",
             "Política de ubicación",
-            disabledByPolicy ? PreflightStatus.ActionRequired : PreflightStatus.Available,
+            disabledByPolicy ? PreflightStatus.Blocked : PreflightStatus.Pass,
             disabledByPolicy ? "DisableLocation=1" : "No se detectó DisableLocation=1",
             disabledByPolicy
                 ? "Una política de la organización desactiva la ubicación."
                 : "No se detectó una política local que desactive la ubicación.",
             disabledByPolicy
                 ? "Contacta al administrador; ObmeLor no modifica políticas corporativas."
-                : "No se requiere acción.");
+                : "No se requiere acción.",
+            false,
+            false);
     }
 
     private enum ServiceState { Running, StoppedOrUnavailable }
