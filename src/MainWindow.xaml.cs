@@ -1,7 +1,11 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
+using Microsoft.Web.WebView2.Core;
 using ObmeLor.Models;
 using ObmeLor.Services;
 using ObmeLor.Services.Preflight;
@@ -13,6 +17,8 @@ public partial class MainWindow : Window
     private readonly LicenseService _licenseService = new();
     private readonly LocationSimulatorService _simulator = new();
     private readonly WindowsLocationOverrideService _locationOverride = new();
+    private readonly OpenStreetMapGeocodingService _geocoding = new();
+    private static readonly JsonSerializerOptions MapJsonOptions = new(JsonSerializerDefaults.Web);
     private readonly DispatcherTimer _licenseTimer = new() { Interval = LicenseService.OnlineValidationInterval };
     private readonly CancellationTokenSource _closing = new();
     private bool _checkingLicense;
@@ -28,6 +34,7 @@ public partial class MainWindow : Window
         _licenseTimer.Tick += OnLicenseTimerTick;
         _licenseTimer.Start();
         Loaded += async (_, _) => await RunActionAsync("startup-checks", PrepareWindowsAsync);
+        Loaded += async (_, _) => await RunActionAsync("map", ShowMapAsync);
     }
 
     private void ShowLicense(LicenseStatus status)
@@ -80,6 +87,63 @@ public partial class MainWindow : Window
         LongitudeTextBox.Text = current.Longitude.ToString(CultureInfo.InvariantCulture);
         CurrentLocationText.Text = string.Create(CultureInfo.InvariantCulture,
             $"{current.Name} ({current.Latitude:0.######}, {current.Longitude:0.######})");
+        MapView.CoreWebView2?.PostWebMessageAsJson(
+            JsonSerializer.Serialize(new MapPoint(current.Latitude, current.Longitude), MapJsonOptions));
+    }
+
+    /// <summary>
+    /// Shows the local Leaflet map from the Map folder beside the program, or the list of missing
+    /// files in its place.
+    /// </summary>
+    private async Task ShowMapAsync()
+    {
+        var mapFolder = Path.Combine(AppContext.BaseDirectory, "Map");
+        try
+        {
+            MapAssetCatalog.EnsureComplete(mapFolder);
+        }
+        catch (FileNotFoundException exception)
+        {
+            MapView.Visibility = Visibility.Collapsed;
+            MapMessageText.Text = exception.Message;
+            MapMessageText.Visibility = Visibility.Visible;
+            return;
+        }
+
+        await MapView.EnsureCoreWebView2Async();
+        MapView.CoreWebView2.SetVirtualHostNameToFolderMapping("obmelor.map", mapFolder, CoreWebView2HostResourceAccessKind.DenyCors);
+        MapView.CoreWebView2.WebMessageReceived += OnMapClicked;
+        MapView.CoreWebView2.NavigationCompleted += (_, _) => ShowCurrentLocation();
+        MapView.CoreWebView2.Navigate("https://obmelor.map/map.html");
+    }
+
+    private async void OnMapClicked(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        await RunActionAsync("map-point", async () =>
+        {
+            var point = JsonSerializer.Deserialize<MapPoint>(e.WebMessageAsJson, MapJsonOptions)!;
+            var place = await _geocoding.ReverseGlobalAsync(point.Latitude, point.Longitude, _closing.Token);
+            SetLocation(point.Latitude, point.Longitude, place?.DisplayName);
+        });
+    }
+
+    private async void OnSearchClicked(object sender, RoutedEventArgs e)
+    {
+        SearchMessageText.Text = string.Empty;
+        await RunActionAsync("address-search", async () =>
+        {
+            var results = await _geocoding.SearchGlobalAsync(SearchTextBox.Text, _closing.Token);
+            SearchResultsList.ItemsSource = results;
+            SearchMessageText.Text = results.Count == 0 ? "No se encontraron resultados." : string.Empty;
+        });
+    }
+
+    private void OnSearchResultSelected(object sender, SelectionChangedEventArgs e)
+    {
+        if (SearchResultsList.SelectedItem is AddressSearchResult result)
+        {
+            SetLocation(result.Latitude, result.Longitude, result.DisplayName);
+        }
     }
 
     /// <summary>
@@ -216,8 +280,12 @@ public partial class MainWindow : Window
         _licenseTimer.Stop();
         _licenseService.Dispose();
         _locationOverride.Dispose();
+        _geocoding.Dispose();
+        MapView.Dispose();
         base.OnClosed(e);
         // App uses OnExplicitShutdown, so closing the main window has to end the program itself.
         Application.Current.Shutdown();
     }
+
+    private sealed record MapPoint(double Latitude, double Longitude);
 }
