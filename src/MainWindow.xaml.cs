@@ -14,11 +14,11 @@ namespace ObmeLor;
 
 public partial class MainWindow : Window
 {
+    private static readonly JsonSerializerOptions MapJsonOptions = new(JsonSerializerDefaults.Web);
     private readonly LicenseService _licenseService = new();
     private readonly LocationSimulatorService _simulator = new();
     private readonly WindowsLocationOverrideService _locationOverride = new();
     private readonly OpenStreetMapGeocodingService _geocoding = new();
-    private static readonly JsonSerializerOptions MapJsonOptions = new(JsonSerializerDefaults.Web);
     private readonly DispatcherTimer _licenseTimer = new() { Interval = LicenseService.OnlineValidationInterval };
     private readonly CancellationTokenSource _closing = new();
     private bool _checkingLicense;

@@ -20,13 +20,8 @@ internal static class TestEnvironment
     /// land in a temporary folder.
     /// </summary>
     [ModuleInitializer]
-    internal static void PointAppDataAtTemporaryFolder()
-    {
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_DATA_HOME")))
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("obmelor-data-").FullName);
-        }
-    }
+    internal static void PointAppDataAtTemporaryFolder() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("obmelor-data-").FullName);
 
     public static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
