@@ -262,8 +262,7 @@ public static class WindowsDevicePortalBootstrapService {
     /// </summary>
     static string ProgressPath =>
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "ObmeLor",
+            AppDataPaths.CommonRoot,
             "Logs",
             ProgressFileName);
 
