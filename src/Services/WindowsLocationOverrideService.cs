@@ -53,7 +53,7 @@ public sealed class WindowsLocationOverrideService : IDisposable
         await _gate.WaitAsync(cancellationToken);
         // The linked source caps the whole operation at 30 seconds, while the per-request client
         // timeout is 8 seconds; a caller cancellation still propagates because the catch filters
-        // below only swallow the internal timeout.
+        // below only swallow these two timeouts.
         using var applyTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         applyTimeout.CancelAfter(ApplyTimeout);
         var operationToken = applyTimeout.Token;
@@ -140,7 +140,7 @@ public sealed class WindowsLocationOverrideService : IDisposable
                 false,
                 $"No se pudo conectar con Windows Device Portal: {exception.Message}");
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && applyTimeout.IsCancellationRequested)
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return new WindowsLocationOverrideResult(
                 false,
@@ -251,7 +251,7 @@ public sealed class WindowsLocationOverrideService : IDisposable
                 false,
                 $"No se pudo conectar con Windows para quitar la ubicación: {exception.Message}");
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && clearTimeout.IsCancellationRequested)
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return new WindowsLocationOverrideResult(
                 false,

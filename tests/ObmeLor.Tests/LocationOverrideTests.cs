@@ -91,6 +91,31 @@ public sealed class LocationOverrideTests : IAsyncLifetime
         Assert.Equal(new WindowsLocationOverrideResult(false, "Windows devolvió un estado de ubicación no reconocido."), result);
     }
 
+    [Fact]
+    public async Task Apply_when_a_portal_request_hangs_reports_the_timeout()
+    {
+        await using var portal = new LoopbackHttpsServer(context => Task.Delay(Timeout.Infinite, context.RequestAborted));
+        using var _ = TestEnvironment.Settings(("BELRIMEX_WDP_URL", portal.Address.AbsoluteUri));
+        using var service = new WindowsLocationOverrideService();
+
+        var result = await service.ApplyAsync(Madrid);
+
+        Assert.False(result.Succeeded);
+        Assert.StartsWith("Windows Device Portal no respondió", result.Message);
+    }
+
+    [Fact]
+    public async Task Clear_when_a_portal_request_hangs_reports_the_timeout()
+    {
+        await using var portal = new LoopbackHttpsServer(context => Task.Delay(Timeout.Infinite, context.RequestAborted));
+        using var _ = TestEnvironment.Settings(("BELRIMEX_WDP_URL", portal.Address.AbsoluteUri));
+        using var service = new WindowsLocationOverrideService();
+
+        var result = await service.ClearAsync();
+
+        Assert.Equal(new WindowsLocationOverrideResult(false, "Windows no confirmó a tiempo que la ubicación fue retirada."), result);
+    }
+
     [Theory]
     [InlineData("{\"enabled\":false}", true, false)]
     [InlineData("{\"Enabled\":true}", true, true)]
