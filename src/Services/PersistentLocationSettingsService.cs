@@ -21,6 +21,7 @@ public sealed class PersistentLocationSettingsService
             return JsonSerializer.Deserialize<PersistentLocationSettings>(File.ReadAllText(_storagePath), JsonOptions) ?? PersistentLocationSettings.Disabled;
         }
         catch (IOException) { return PersistentLocationSettings.Disabled; }
+        catch (UnauthorizedAccessException) { return PersistentLocationSettings.Disabled; }
         catch (JsonException) { return PersistentLocationSettings.Disabled; }
     }
 

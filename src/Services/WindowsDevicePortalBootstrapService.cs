@@ -246,13 +246,13 @@ public static class WindowsDevicePortalBootstrapService {
     }
 
     /// <summary>
-    /// The diagnostic file uses LocalApplicationData, which resolves per user. It is read back by
-    /// the non-elevated instance, so both instances need to resolve the same folder.
+    /// The diagnostic file is read back by the non-elevated instance, so like the progress file it
+    /// lives in CommonApplicationData, which both instances resolve to the same folder even when
+    /// another administrator account approves the elevation.
     /// </summary>
     static string DiagnosticPath =>
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "ObmeLor",
+            AppDataPaths.CommonRoot,
             "Logs",
             DiagnosticFileName);
 

@@ -26,7 +26,7 @@ public sealed class LaunchArgumentTests
         var exitCode = WindowsDevicePortalBootstrapService.ConfigureElevated();
 
         Assert.Equal(30, exitCode);
-        var diagnostic = File.ReadAllText(Path.Combine(TestEnvironment.LocalAppData, "ObmeLor", "Logs", "windows-device-portal-setup.txt"));
+        var diagnostic = File.ReadAllText(Path.Combine(AppDataPaths.CommonRoot, "Logs", "windows-device-portal-setup.txt"));
         Assert.Contains("Versión no compatible", diagnostic);
     }
 

@@ -124,6 +124,10 @@ public sealed class LocationPolicyProbe : IPreflightProbe
                 ? ServiceState.Running
                 : ServiceState.StoppedOrUnavailable;
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
         catch
         {
             return ServiceState.StoppedOrUnavailable;
