@@ -102,16 +102,16 @@ public sealed class LocationPolicyProbe : IPreflightProbe
         {
             // sc.exe is run without a shell or window, and its output is redirected so it can be
             // searched for RUNNING.
-            var initInfo = new ProcessStartInfo("sc.exe")
+            var startInfo = new ProcessStartInfo("sc.exe")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardOutput = true
             };
-            initInfo.ArgumentList.Add("query");
-            initInfo.ArgumentList.Add(serviceName);
+            startInfo.ArgumentList.Add("query");
+            startInfo.ArgumentList.Add(serviceName);
 
-            using var process = Process.Start(initInfo);
+            using var process = Process.Start(startInfo);
             if (process is null) return ServiceState.StoppedOrUnavailable;
 
             // Output is read to the end before waiting for exit, so a full output pipe cannot
