@@ -30,14 +30,14 @@ public sealed class WindowsPlatformProbe : IPreflightProbe
         var arch = RuntimeInformation.OSArchitecture;
         // Only the status is taken from these evaluations. The evidence and message texts are
         // rebuilt below with fuller wording.
-        var build17763 = EvaluateBuild(build);
+        var buildCheck = EvaluateBuild(build);
         var architectureCheck = EvaluateArchitecture(arch);
         return Task.FromResult<IReadOnlyList<PreflightCheckResult>>(new[]
         {
-            new PreflightCheckResult("windows.version","Windows",build17763.Status,
+            new PreflightCheckResult("windows.version","Windows",buildCheck.Status,
                 $"{product} · {version} · build {build}",
-                build17763.Status == PreflightStatus.Pass ? "La versión cumple el mínimo técnico; requiere prueba real antes de declararla soportada." : "La versión es anterior al mínimo técnico de Windows 10 1809.",
-                build17763.Status == PreflightStatus.Pass ? "Continúa con las comprobaciones de ubicación." : "Actualiza Windows a build 17763 o posterior.", false, false),
+                buildCheck.Status == PreflightStatus.Pass ? "La versión cumple el mínimo técnico; requiere prueba real antes de declararla soportada." : "La versión es anterior al mínimo técnico de Windows 10 1809.",
+                buildCheck.Status == PreflightStatus.Pass ? "Continúa con las comprobaciones de ubicación." : "Actualiza Windows a build 17763 o posterior.", false, false),
             new PreflightCheckResult("windows.architecture","Arquitectura", architectureCheck.Status, arch.ToString(),
                 architectureCheck.Status == PreflightStatus.Pass ? "Arquitectura compatible con los paquetes publicados." : "No hay paquete x86 disponible.",
                 architectureCheck.Status == PreflightStatus.Pass ? "No se requiere acción." : "Usa Windows x64 o ARM64.", false, false)
@@ -47,7 +47,7 @@ public sealed class WindowsPlatformProbe : IPreflightProbe
     /// <summary>
     /// The minimum is build 17763. For example, 17763 passes and 17762 is blocked.
     /// </summary>
-    public static PreflightCheckResult EvaluateBuild(int build)=>new("windows.version","Windows",build>=17763?PreflightStatus.Pass:PreflightStatus.Blocked,$"build {build}","Comprobación de build mínima.","Actualiza Windows si el build es inferior a 17763.",false,false);
+    public static PreflightCheckResult EvaluateBuild(int build)=>new("windows.version","Windows",build>=WindowsDevicePortalBootstrapService.MinimumSupportedWindowsBuild?PreflightStatus.Pass:PreflightStatus.Blocked,$"build {build}","Comprobación de build mínima.","Actualiza Windows si el build es inferior a 17763.",false,false);
     /// <summary>
     /// Only X86 is blocked. X64, Arm64 and any other value pass.
     /// </summary>
