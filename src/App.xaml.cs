@@ -18,7 +18,7 @@ public partial class App : Application
     {
         base.OnStartup(e);
         if (e.Args.Length == 1
-            && e.Args[0].Equals("--configure-windows-location",
+            && e.Args[0].Equals(WindowsDevicePortalBootstrapService.ElevatedArgument,
                 StringComparison.OrdinalIgnoreCase))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
